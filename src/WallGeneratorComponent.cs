@@ -1122,7 +1122,7 @@ namespace ClimbingWallGenerator
             }
             if (TrialBuild.IsTrial)
             {
-                rmsg += "\nTRIAL VERSION: feature-limited trial. 05 Panel Layout is not included, the Wall Generator exposes only the surface and the seed (its other settings are locked), and the bundled trial example carries only 2 sample holds. Full version: https://seller.example/l/climbing-wall-generator";
+                rmsg += "\n" + TrialBuild.Notice;
             }
             res.Info = rmsg;
         }
@@ -1606,7 +1606,7 @@ namespace ClimbingWallGenerator
             }
             if (TrialBuild.IsTrial)
             {
-                msg += "\nTRIAL VERSION: feature-limited trial. 05 Panel Layout is not included, the Wall Generator exposes only the surface and the seed (its other settings are locked), and the bundled trial example carries only 2 sample holds. Full version: https://seller.example/l/climbing-wall-generator";
+                msg += "\n" + TrialBuild.Notice;
             }
             res.Info = msg;
         }
