@@ -193,7 +193,7 @@ namespace ClimbingWallGenerator
                     int faces = FaceCount(geom);
                     // Tag carries the library index and face count.
                     string tag = string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                        "{0:02d}_{1}f", libIdef.Count, faces > 0 ? faces : 0);
+                        "{0:00}_{1}f", libIdef.Count, faces > 0 ? faces : 0);
                     bool wasCreated;
                     Guid? idef = EnsureIdef(geom, tag, out wasCreated);
                     if (idef == null) { droppedLibraryItems++; continue; }
