@@ -519,10 +519,11 @@ namespace ClimbingWallGenerator
                 infillSols.Add(wall.InfillSol);
             }
 
+            bool sectioned = allInfo.Count > 0;   // taken before the notes below, which would hide a missing mesh
             if (thickness > 0 && baseSrf != null) allInfo.Add(string.Format(Inv, "Infill profiles stop {0:0.00} behind the wall skin (wall thickness), so the flat panels clear the thick wall.", thickness));
             if (baseSrf == null) allInfo.Add("No BaseSrf wired: sections only, no infill profiles.");
             if (infillThick > 0) { int solTotal = 0; foreach (List<Brep> t in infillSols) solTotal += t.Count; allInfo.Add(string.Format(Inv, "Infill panels are also output as solids (InfillSolids), {0:0.00} thick and centred on the section plane: {1} solids.", infillThick, solTotal)); }
-            string report = allInfo.Count > 0 ? string.Join("\n", allInfo) : "No FacetedMesh input.";
+            string report = sectioned ? string.Join("\n", allInfo) : "No FacetedMesh input.";
 
             DA.SetDataTree(0, ToTree(sectionCrvs, c => new GH_Curve(c)));
             DA.SetDataTree(1, ToTree(sectionPlanes, p => new GH_Plane(p)));
