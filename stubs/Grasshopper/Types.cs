@@ -60,9 +60,6 @@ namespace Grasshopper.Kernel.Types
 {
     public interface IGH_Goo
     {
-        bool IsValid { get; }
-        string TypeName { get; }
-        string TypeDescription { get; }
         IGH_Goo Duplicate();
         object ScriptVariable();
     }

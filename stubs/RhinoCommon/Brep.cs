@@ -129,7 +129,9 @@ namespace Rhino.Geometry
         }
 
         // A grid of cells no longer than maxEdge (0: one cell, or at least minCells a side) on an
-        // untrimmed face; a fan from the first corner on a trimmed one (the convex caps built here).
+        // untrimmed face, each side split by its longer edge, so faces that share an edge put the same
+        // points on it where their edges across the seam match; a fan from the first corner on a trimmed
+        // face (the convex caps built here).
         internal Mesh ToMesh(double maxEdge, int minCells = 1)
         {
             var m = new Mesh();

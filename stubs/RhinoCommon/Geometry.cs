@@ -69,7 +69,6 @@ namespace Rhino.Geometry
         public static Vector3d operator -(Vector3d a) { return new Vector3d(-a.X, -a.Y, -a.Z); }
         public static double operator *(Vector3d a, Vector3d b) { return a.X * b.X + a.Y * b.Y + a.Z * b.Z; }
         public static Vector3d operator *(Vector3d a, double s) { return new Vector3d(a.X * s, a.Y * s, a.Z * s); }
-        public static Vector3d operator *(double s, Vector3d a) { return a * s; }
     }
 
     // Mesh vertices and normals are stored in single precision, as in Rhino.
@@ -159,8 +158,6 @@ namespace Rhino.Geometry
 
         private double M(int row, int col) { return _m == null ? (row == col ? 1.0 : 0.0) : _m[row * 4 + col]; }
 
-        public double this[int row, int col] { get { return M(row, col); } }
-
         public static Transform Identity { get { return new Transform(null); } }
 
         public static Transform Translation(double dx, double dy, double dz)
@@ -226,8 +223,6 @@ namespace Rhino.Geometry
             return new Transform(m);
         }
 
-        public static Transform operator *(Transform a, Transform b) { return Multiply(a, b); }
-
         public static Point3d operator *(Transform t, Point3d p)
         {
             double w = t.M(3, 0) * p.X + t.M(3, 1) * p.Y + t.M(3, 2) * p.Z + t.M(3, 3);
@@ -244,8 +239,6 @@ namespace Rhino.Geometry
         public double Radius;
 
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
-
-        public Point3d Center { get { return Plane.Origin; } }
     }
 
     public struct Cylinder
