@@ -112,7 +112,7 @@ namespace ClimbingWallHost
             Input(holds, "HoldLibrary").AddVolatileData(new GH_Path(0), 1, Pyramid(0.25, 0.15));
             if (seed != null) Input(holds, "Seed").AddVolatileData(new GH_Path(0), 0, int.Parse(seed, Inv));
             Solve(holds);
-            Console.WriteLine("RouteColors: " + string.Join(" ", Items(holds, "RouteColors").Select(g => Rgb(((GH_Colour)g).Value))));
+            Console.WriteLine("Route colours: " + string.Join(" ", Items(holds, "RouteColors").Select(g => Rgb(((GH_Colour)g).Value))));
             var idefs = RhinoDoc.ActiveDoc.InstanceDefinitions;
             Console.WriteLine("Block definitions: " + string.Join(", ", Enumerable.Range(0, idefs.Count).Select(i => idefs[i].Name)));
 
