@@ -231,10 +231,10 @@ namespace Rhino.Geometry
             bool normals = Normals.Count == Vertices.Count && other.Normals.Count == other.Vertices.Count;
             bool colours = VertexColors.Count == Vertices.Count && other.VertexColors.Count == other.Vertices.Count;
             Vertices.Items.AddRange(other.Vertices.Items);
-            Normals.Items = normals ? new List<Vector3f>(Normals.Items) : new List<Vector3f>();
             if (normals) Normals.Items.AddRange(other.Normals.Items);
-            VertexColors.Items = colours ? new List<Color>(VertexColors.Items) : new List<Color>();
+            else Normals.Items.Clear();
             if (colours) VertexColors.Items.AddRange(other.VertexColors.Items);
+            else VertexColors.Items.Clear();
             foreach (MeshFace f in other.Faces.Items)
             {
                 Faces.Items.Add(new MeshFace(f.A + offset, f.B + offset, f.C + offset, f.D + offset));
