@@ -56,9 +56,9 @@ namespace ClimbingWallHost
             Console.WriteLine("Author: {0} ({1})", info.AuthorName, info.AuthorContact);
             Console.WriteLine(info.Description);
             var components = new Dictionary<string, GH_Component>();
-            foreach (Type t in types.Where(t => typeof(GH_Component).IsAssignableFrom(t)))
+            foreach (GH_Component c in types.Where(t => typeof(GH_Component).IsAssignableFrom(t))
+                .Select(t => (GH_Component)Activator.CreateInstance(t)).OrderBy(c => c.Name, StringComparer.Ordinal))
             {
-                var c = (GH_Component)Activator.CreateInstance(t);
                 components[c.NickName] = c;
                 Console.WriteLine("Component {0} [{1}] in {2} > {3}, icon {4}x{5}", c.Name, c.NickName, c.Category, c.SubCategory,
                     c.Icon_24x24.Width, c.Icon_24x24.Height);
