@@ -1371,8 +1371,9 @@ namespace ClimbingWallGenerator
                 int b = rim[(kk + 1) % rim.Count];
                 int aI = a + n;
                 int bI = b + n;
-                thickM.Faces.AddFace(a, b, bI);
-                thickM.Faces.AddFace(a, bI, aI);
+                // Wound against the rim loop so the sides face outward like front and back.
+                thickM.Faces.AddFace(a, bI, b);
+                thickM.Faces.AddFace(a, aI, bI);
             }
             thickM.Normals.ComputeNormals();
             thickM.Compact();

@@ -52,6 +52,16 @@ namespace ClimbingWallGenerator.Tests
                 Assert.True(planes[i].Origin.DistanceTo(bolts[i]) < 1e-9);
             }
 
+            // The thick wall is closed and wound one way: each edge is walked once in each direction.
+            Mesh thick = Host.Out<Mesh>(wall, "ThickWall").Single();
+            var edges = new HashSet<Tuple<int, int>>();
+            for (int i = 0; i < thick.Faces.Count; i++)
+            {
+                MeshFace f = thick.Faces[i];
+                Assert.True(edges.Add(Tuple.Create(f.A, f.B)) & edges.Add(Tuple.Create(f.B, f.C)) & edges.Add(Tuple.Create(f.C, f.A)));
+            }
+            Assert.All(edges, e => Assert.Contains(Tuple.Create(e.Item2, e.Item1), edges));
+
             string info = Host.Out<string>(wall, "Info").Single();
             Assert.StartsWith("Facets: 4 x 4 (32 triangles), panels about 5.00 x 3.00", info);
             Assert.Contains("Bolts: 240 (20 x 12 grid, staggered)", info);
