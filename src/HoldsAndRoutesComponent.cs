@@ -544,7 +544,7 @@ namespace ClimbingWallGenerator
         // --------------------------------------------------------
         // Find or create the block definition for one hold, named
         // CW_Hold_<tag>. An existing definition of that name is
-        // reused.
+        // reused, its geometry replaced by this hold's.
         // --------------------------------------------------------
         private static Guid? EnsureIdef(GeometryBase geo, string tag, out bool created)
         {
@@ -559,7 +559,10 @@ namespace ClimbingWallGenerator
                 {
                     InstanceDefinition d = tbl[i];
                     if (d != null && !d.IsDeleted && d.Name == name)
+                    {
+                        tbl.ModifyGeometry(i, new GeometryBase[] { geo });
                         return d.Id;
+                    }
                 }
             }
             catch { }

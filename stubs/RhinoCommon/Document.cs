@@ -86,7 +86,7 @@ namespace Rhino.DocObjects
 
     public class InstanceDefinition
     {
-        private readonly RhinoObject[] _objects;
+        private RhinoObject[] _objects;
 
         internal InstanceDefinition(string name, RhinoObject[] objects)
         {
@@ -100,6 +100,8 @@ namespace Rhino.DocObjects
         public bool IsDeleted { get { return false; } }
 
         public RhinoObject[] GetObjects() { return (RhinoObject[])_objects.Clone(); }
+
+        internal void SetObjects(RhinoObject[] objects) { _objects = objects; }
     }
 }
 
@@ -177,6 +179,20 @@ namespace Rhino.DocObjects.Tables
         public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry)
         {
             if (string.IsNullOrEmpty(name) || _definitions.Exists(d => d.Name == name)) return -1;
+            _definitions.Add(new InstanceDefinition(name, Copies(geometry, basePoint)));
+            return _definitions.Count - 1;
+        }
+
+        // Replaces the definition's geometry with copies, in its own coordinates.
+        public bool ModifyGeometry(int idefIndex, IEnumerable<GeometryBase> newGeometry)
+        {
+            if (idefIndex < 0 || idefIndex >= _definitions.Count) return false;
+            _definitions[idefIndex].SetObjects(Copies(newGeometry, Point3d.Origin));
+            return true;
+        }
+
+        private static RhinoObject[] Copies(IEnumerable<GeometryBase> geometry, Point3d basePoint)
+        {
             var objects = new List<RhinoObject>();
             foreach (GeometryBase g in geometry)
             {
@@ -184,8 +200,7 @@ namespace Rhino.DocObjects.Tables
                 copy.Transform(Transform.Translation(-basePoint.X, -basePoint.Y, -basePoint.Z));
                 objects.Add(new RhinoObject(copy, new ObjectAttributes()));
             }
-            _definitions.Add(new InstanceDefinition(name, objects.ToArray()));
-            return _definitions.Count - 1;
+            return objects.ToArray();
         }
     }
 }
