@@ -584,11 +584,14 @@ namespace ClimbingWallGenerator
         // One block instance per placement.
         // Transform order: rotation -> snap to target plane -> sink
         // along the target plane normal; the definition's own
-        // transform is applied first, so it lands on the bolt too.
+        // transform is applied first, less its world offset, so it
+        // lands on the bolt too.
         // --------------------------------------------------------
         private static InstanceReferenceGeometry PlaceInstance(Guid guid, Transform preXf,
                                                                Plane targetPlane, double spinDegrees, double sink)
         {
+            Point3d preOrigin = preXf * Point3d.Origin;
+            preXf = Transform.Multiply(Transform.Translation(-preOrigin.X, -preOrigin.Y, -preOrigin.Z), preXf);
             Transform spin = Transform.Rotation(
                 spinDegrees * Math.PI / 180.0, Vector3d.ZAxis, Point3d.Origin);
             Transform t = Transform.Multiply(
