@@ -321,7 +321,7 @@ namespace ClimbingWallGenerator
             {
                 Vector3f f = bwork.Normals[i];
                 var nn = new Vector3d(f.X, f.Y, f.Z);
-                if (nn.Length < 1e-9) nn = new Vector3d(0, 0, 1);
+                if (nn.Length < 1e-9) nn = Vector3d.ZAxis;
                 nn.Unitize();
                 vNormals.Add(nn);
             }
@@ -495,7 +495,6 @@ namespace ClimbingWallGenerator
             }
 
             double spacInput = featSpace > 0 ? featSpace : 0.5 * featR;
-            double sprime = spacInput;
 
             var featIdx = new List<int>();
             for (int i = 0; i < bNum; i++) featIdx.Add(i);
@@ -515,43 +514,42 @@ namespace ClimbingWallGenerator
                 Point3d P = origPts[oi];
                 double depthScale = featD * (0.55 + 0.45 * rng.NextDouble());
                 double sign = rng.NextDouble() < 0.75 ? +1.0 : -1.0;
-                double rng0 = featR * (0.7 + 0.6 * rng.NextDouble());
+                double radius = featR * (0.7 + 0.6 * rng.NextDouble());
                 bool leanFlag = (placed.Count == 0 && lean > 0)
                                 || (rng.NextDouble() < lean);
                 if (leanFlag) sign = +1.0;
-                double extR = leanFlag ? 2.0 * rng0 : rng0;
+                double extR = leanFlag ? 2.0 * radius : radius;
 
                 bool ok = true;
                 for (int j = 0; j < placed.Count; j++)
                 {
                     double dd = P.DistanceTo(placed[j].C);
-                    if (dd < extR + placedExtR[j] + sprime) { ok = false; break; }
+                    if (dd < extR + placedExtR[j] + spacInput) { ok = false; break; }
                 }
                 if (!ok) continue;
 
                 // Lean axis: world Z projected onto the tangent plane,
                 // falling back to world Y, then to world X.
                 Vector3d nrm = vNormals[oi];
-                var worldZ = new Vector3d(0.0, 0.0, 1.0);
-                Vector3d A = worldZ - nrm * (nrm * worldZ);
+                Vector3d A = Vector3d.ZAxis - nrm * (nrm * Vector3d.ZAxis);
                 if (A.Length < 1e-6)
-                    A = new Vector3d(0.0, 1.0, 0.0) - nrm * (nrm * new Vector3d(0, 1, 0));
-                if (A.Length < 1e-6) A = new Vector3d(1.0, 0.0, 0.0);
+                    A = Vector3d.YAxis - nrm * (nrm * Vector3d.YAxis);
+                if (A.Length < 1e-6) A = Vector3d.XAxis;
                 A.Unitize();
 
                 placed.Add(new Feature
                 {
-                    C = P, D = depthScale, S = sign, R = rng0,
+                    C = P, D = depthScale, S = sign, R = radius,
                     Lean = leanFlag, A = A
                 });
                 placedExtR.Add(extR);
             }
 
             int fCount = placed.Count;
-            int liCount = 0;
+            int leanCount = 0;
             foreach (Feature pf in placed)
             {
-                if (pf.Lean) liCount++;
+                if (pf.Lean) leanCount++;
             }
 
             // Corner margin: fold edges are edges whose two faces differ
@@ -812,18 +810,17 @@ namespace ClimbingWallGenerator
                 }
             }
             double cellA = boltSp * boltSp;
-            double spUsed = boltSp;
+            double cell = boltSp;
             string widened = "";
             double nFrom = totArea / Math.Max(cellA, 1e-9);
             if (nFrom > hardcap)
             {
                 double fcb = Math.Sqrt(nFrom / hardcap);
-                spUsed = boltSp * fcb;
+                cell = boltSp * fcb;
                 widened = string.Format(Inv,
                     " (spacing widened from {0:0.00} to fit MaxBolts {1})",
                     boltSp, hardcap);
             }
-            double cell = spUsed;
 
             var wallFrames = new List<FrameData>();
             foreach (BrepFace wf in brep.Faces)
@@ -835,12 +832,11 @@ namespace ClimbingWallGenerator
                 double wmv = 0.5 * (wv.Min + wv.Max);
                 Point3d wc = wsrf.PointAt(wmu, wmv);
                 Vector3d wn = wsrf.NormalAt(wmu, wmv);
-                if (wn.Length < 1e-9) wn = new Vector3d(0, 0, 1);
+                if (wn.Length < 1e-9) wn = Vector3d.ZAxis;
                 wn.Unitize();
-                var wworldZ = new Vector3d(0.0, 0.0, 1.0);
-                Vector3d wup = wworldZ - wn * (wn * wworldZ);
+                Vector3d wup = Vector3d.ZAxis - wn * (wn * Vector3d.ZAxis);
                 if (wup.Length < 1e-6)
-                    wup = new Vector3d(0, 1, 0) - wn * (wn * new Vector3d(0, 1, 0));
+                    wup = Vector3d.YAxis - wn * (wn * Vector3d.YAxis);
                 wup.Unitize();
                 Vector3d wal = Vector3d.CrossProduct(wup, wn);
                 wal.Unitize();
@@ -906,15 +902,15 @@ namespace ClimbingWallGenerator
                 Vector3d fn = Vector3d.CrossProduct(displaced[cj] - displaced[ci], displaced[ck] - displaced[ci]);
                 if (fn.Length < 1e-12) return;
                 fn.Unitize();
-                Vector3d aver = vNormals[ci] + vNormals[cj] + vNormals[ck];
-                if (aver.Length > 1e-12 && fn * aver < 0.0) fn = -fn;
+                Vector3d avgNormal = vNormals[ci] + vNormals[cj] + vNormals[ck];
+                if (avgNormal.Length > 1e-12 && fn * avgNormal < 0.0) fn = -fn;
 
                 Vector3d nrmA = fn * c.FlipSign;
                 Vector3d along0 = displaced[cj] - displaced[ci];
                 Vector3d along = along0 - nrmA * (along0 * nrmA);
                 if (along.Length < 1e-9)
                     along = Vector3d.CrossProduct(Vector3d.YAxis, nrmA);
-                if (along.Length < 1e-9) along = new Vector3d(1.0, 0.0, 0.0);
+                if (along.Length < 1e-9) along = Vector3d.XAxis;
                 along.Unitize();
 
                 var pln = new Plane(P, nrmA);
@@ -934,9 +930,9 @@ namespace ClimbingWallGenerator
                     var cPln = new Plane(cPt, nrmA);
                     cPln.XAxis = pln.XAxis;
                     cPln.YAxis = pln.YAxis;
-                    Brep cm = (Brep)protoCutter.Duplicate();
-                    cm.Transform(Transform.PlaneToPlane(Plane.WorldXY, cPln));
-                    res.HoleCutters.Add(cm);
+                    Brep cutter = (Brep)protoCutter.Duplicate();
+                    cutter.Transform(Transform.PlaneToPlane(Plane.WorldXY, cPln));
+                    res.HoleCutters.Add(cutter);
                 }
             }
 
@@ -1050,11 +1046,11 @@ namespace ClimbingWallGenerator
             {
                 foreach (int v0 in scaffold)
                 {
-                    var inneP = new Point3d(
+                    var innerPt = new Point3d(
                         displaced[v0].X - vNormals[v0].X * c.FlipSign * thickT,
                         displaced[v0].Y - vNormals[v0].Y * c.FlipSign * thickT,
                         displaced[v0].Z - vNormals[v0].Z * c.FlipSign * thickT);
-                    res.ScaffoldLines.Add(new LineCurve(origPts[v0], inneP));
+                    res.ScaffoldLines.Add(new LineCurve(origPts[v0], innerPt));
                 }
                 foreach (KeyValuePair<long, int> kvE in edgeCount)
                 {
@@ -1107,8 +1103,8 @@ namespace ClimbingWallGenerator
             string rmsg = string.Format(Inv,
                 "Polysurface wall: {0} brep face(s), {1} facets, one welded mesh\nFeatures: {2} bulges ({3} placed with {4:0.00} flat gap between footprints, {5} lean out to the top), radius about {6:0.00}, depth up to {7:0.00}, flat elsewhere\nMoved points: {8} of {9}, max offset {10}\nTop rim max lean: {16:0.00}\nBolts: {11} (staggered grid, spacing {12:0.00}{13})\nHole cutters built: {14}\nScaffold lines: {15}\nNote: ThickWall is a closed mesh. For drilled fabrication, convert it to a Brep, set MakeHoleCutters True, and Boolean Difference HoleCutters.",
                 brep.Faces.Count, bface.Count, featCount, fCount, spacInput,
-                liCount, c.FeatureRadius, c.FeatureDepth, scaffold.Count, bNum,
-                PyStr(eMax), res.BoltPts.Count, spUsed, widened,
+                leanCount, c.FeatureRadius, c.FeatureDepth, scaffold.Count, bNum,
+                PyStr(eMax), res.BoltPts.Count, cell, widened,
                 res.HoleCutters.Count, res.ScaffoldLines.Count, rimMax);
             if (c.CornerMargin > 0.0)
             {
@@ -1133,7 +1129,7 @@ namespace ClimbingWallGenerator
         {
             bu = 0.0; bv = 0.0; bw = 0.0; cyc = null;
             double bestD = 1e18;
-            bool hitB = false;
+            bool hit = false;
             foreach (TriData t in tris)
             {
                 double[] BB = t.BB;
@@ -1160,10 +1156,10 @@ namespace ClimbingWallGenerator
                     bestD = dist;
                     bu = aa; bv = bb; bw = cc2;
                     cyc = t.Cyc;
-                    hitB = true;
+                    hit = true;
                 }
             }
-            if (!hitB || bestD > 1.0) { cyc = null; return false; }
+            if (!hit || bestD > 1.0) { cyc = null; return false; }
             return true;
         }
 
@@ -1216,7 +1212,7 @@ namespace ClimbingWallGenerator
                 Point3d C = surface.PointAt(uPick, vPick);
                 double depthScale = featD * (0.55 + 0.45 * rng.NextDouble());
                 double sign = rng.NextDouble() < 0.75 ? +1.0 : -1.0;
-                double rng0 = featR * (0.7 + 0.6 * rng.NextDouble());
+                double radius = featR * (0.7 + 0.6 * rng.NextDouble());
                 bool leanFlag = (placed.Count == 0 && lean > 0) || (rng.NextDouble() < lean);
                 if (leanFlag) sign = +1.0;
 
@@ -1224,27 +1220,27 @@ namespace ClimbingWallGenerator
                 for (int j = 0; j < placed.Count; j++)
                 {
                     double dx = C.DistanceTo(placed[j].C);
-                    double reqGap = rng0 + placedExtR[j] + spacInput;
+                    double reqGap = radius + placedExtR[j] + spacInput;
                     if (dx < reqGap) { ok = false; break; }
                 }
                 if (!ok) continue;
 
                 Vector3d A = surface.PointAt(uPick + du, vPick)
                              - surface.PointAt(uPick - du, vPick);
-                if (A.Length < 1e-9) A = new Vector3d(1.0, 0.0, 0.0);
+                if (A.Length < 1e-9) A = Vector3d.XAxis;
                 A.Unitize();
                 Vector3d B = surface.PointAt(uPick, vPick + dv)
                              - surface.PointAt(uPick, vPick - dv);
-                if (B.Length < 1e-9) B = new Vector3d(0.0, 0.0, 1.0);
+                if (B.Length < 1e-9) B = Vector3d.ZAxis;
                 B.Unitize();
 
-                placed.Add(new Feature { C = C, D = depthScale, S = sign, R = rng0, Lean = leanFlag, A = A, B = B });
-                placedExtR.Add(rng0);
+                placed.Add(new Feature { C = C, D = depthScale, S = sign, R = radius, Lean = leanFlag, A = A, B = B });
+                placedExtR.Add(radius);
             }
 
             int fCount = placed.Count;
-            int liCount = 0;
-            foreach (Feature pf in placed) if (pf.Lean) liCount++;
+            int leanCount = 0;
+            foreach (Feature pf in placed) if (pf.Lean) leanCount++;
 
             var origPts = new List<Point3d>();
             var displaced = new List<Point3d>();
@@ -1253,11 +1249,11 @@ namespace ClimbingWallGenerator
 
             for (int i = 0; i <= vDiv; i++)
             {
-                double fv = (double)i / (double)vDiv;
+                double fv = (double)i / vDiv;
                 double vPick = vDom.Min + fv * (vDom.Max - vDom.Min);
                 for (int j = 0; j <= uDiv; j++)
                 {
-                    double fu = (double)j / (double)uDiv;
+                    double fu = (double)j / uDiv;
                     double uPick = uDom.Min + fu * (uDom.Max - uDom.Min);
                     Point3d P = surface.PointAt(uPick, vPick);
                     Vector3d N = surface.NormalAt(uPick, vPick);
@@ -1394,13 +1390,13 @@ namespace ClimbingWallGenerator
             bool widened = false;
             if (boltsU * boltsV > hardcap)
             {
-                double scale = Math.Sqrt((double)(boltsU * boltsV) / (double)hardcap);
+                double scale = Math.Sqrt((double)(boltsU * boltsV) / hardcap);
                 boltSp *= scale;
                 boltsU = Math.Max(1, PyRoundInt(width / boltSp));
                 boltsV = Math.Max(1, PyRoundInt(height / boltSp));
                 widened = true;
             }
-            double stripFiveS = 0.5 / Math.Max(boltsU, boltsV) * 0.5;
+            double edgeMargin = 0.5 / Math.Max(boltsU, boltsV) * 0.5;
 
             Brep protoCutter = null;
             if (c.MakeCutters)
@@ -1412,14 +1408,14 @@ namespace ClimbingWallGenerator
 
             for (int si = 0; si < boltsV; si++)
             {
-                double fv = (si + 0.5) / (double)boltsV;
-                double rowOff = (si % 2 == 1) ? (0.25 / (double)boltsU) : 0.0;
+                double fv = (si + 0.5) / boltsV;
+                double rowOff = (si % 2 == 1) ? (0.25 / boltsU) : 0.0;
                 for (int sj = 0; sj < boltsU; sj++)
                 {
-                    double fu = (sj + 0.5) / (double)boltsU + rowOff;
+                    double fu = (sj + 0.5) / boltsU + rowOff;
                     if (fu >= 1.0) continue;
-                    fu = Math.Max(stripFiveS, Math.Min(1.0 - stripFiveS, fu));
-                    fv = Math.Max(stripFiveS, Math.Min(1.0 - stripFiveS, fv));
+                    fu = Math.Max(edgeMargin, Math.Min(1.0 - edgeMargin, fu));
+                    fv = Math.Max(edgeMargin, Math.Min(1.0 - edgeMargin, fv));
 
                     Point3d pt;
                     Vector3d fn;
@@ -1432,13 +1428,13 @@ namespace ClimbingWallGenerator
                         along = Vector3d.CrossProduct(Vector3d.YAxis, fn);
                     along.Unitize();
 
-                    var futureP = new Plane(pt, fn);
-                    futureP.XAxis = along;
-                    futureP.YAxis = Vector3d.CrossProduct(fn, along);
+                    var boltPlane = new Plane(pt, fn);
+                    boltPlane.XAxis = along;
+                    boltPlane.YAxis = Vector3d.CrossProduct(fn, along);
 
                     res.BoltPts.Add(pt);
-                    res.BoltPlanes.Add(futureP);
-                    res.BoltCircles.Add(new Circle(futureP, c.BoltRadius));
+                    res.BoltPlanes.Add(boltPlane);
+                    res.BoltCircles.Add(new Circle(boltPlane, c.BoltRadius));
 
                     if (c.MakeCutters && protoCutter != null)
                     {
@@ -1447,11 +1443,11 @@ namespace ClimbingWallGenerator
                             pt.Y - fn.Y * (thickT + 0.02),
                             pt.Z - fn.Z * (thickT + 0.02));
                         var cPln = new Plane(cPt, fn);
-                        cPln.XAxis = futureP.XAxis;
-                        cPln.YAxis = futureP.YAxis;
-                        Brep cm = (Brep)protoCutter.Duplicate();
-                        cm.Transform(Transform.PlaneToPlane(Plane.WorldXY, cPln));
-                        res.HoleCutters.Add(cm);
+                        cPln.XAxis = boltPlane.XAxis;
+                        cPln.YAxis = boltPlane.YAxis;
+                        Brep cutter = (Brep)protoCutter.Duplicate();
+                        cutter.Transform(Transform.PlaneToPlane(Plane.WorldXY, cPln));
+                        res.HoleCutters.Add(cutter);
                     }
                 }
             }
@@ -1465,11 +1461,11 @@ namespace ClimbingWallGenerator
             {
                 foreach (int v0 in scaffold)
                 {
-                    var inne = new Point3d(
+                    var innerPt = new Point3d(
                         displaced[v0].X - vNormals[v0].X * c.FlipSign * thickT,
                         displaced[v0].Y - vNormals[v0].Y * c.FlipSign * thickT,
                         displaced[v0].Z - vNormals[v0].Z * c.FlipSign * thickT);
-                    res.ScaffoldLines.Add(new LineCurve(origPts[v0], inne));
+                    res.ScaffoldLines.Add(new LineCurve(origPts[v0], innerPt));
                 }
                 for (int i = 0; i <= vDiv; i++)
                     for (int j = 0; j < uDiv; j++)
@@ -1511,10 +1507,10 @@ namespace ClimbingWallGenerator
                     {
                         try
                         {
-                            Brep[] acru = Brep.CreatePipe(
+                            Brep[] pipes = Brep.CreatePipe(
                                 cc, c.ScaffoldTube, false,
                                 PipeCapMode.Round, true, docTol, 0.1);
-                            if (acru != null) res.ScaffoldPipes.AddRange(acru);
+                            if (pipes != null) res.ScaffoldPipes.AddRange(pipes);
                         }
                         catch { }
                     }
@@ -1600,7 +1596,7 @@ namespace ClimbingWallGenerator
                 res.HoleCutters.Count, featCount, featR, featD,
                 uDiv != 0 ? approxWidth / uDiv : 0.0,
                 vDiv != 0 ? approxHeight / vDiv : 0.0,
-                fCount, liCount, spacInput, rimMax);
+                fCount, leanCount, spacInput, rimMax);
             if (warns.Count > 0)
             {
                 msg += "\nWarnings:\n- " + string.Join("\n- ", warns);
