@@ -187,21 +187,21 @@ namespace ClimbingWallGenerator
                 List<Point3d> frontPts = uniPts;
                 if (thickness > 0 && uniPts.Count >= 2)
                 {
-                    Vector3d pxA = pl.XAxis, pyA = pl.YAxis;
-                    Point3d ogCA = Centroid(ogOrd), wmdA = Centroid(uniPts);
-                    Vector3d oA = new Vector3d(wmdA.X - ogCA.X, wmdA.Y - ogCA.Y, wmdA.Z - ogCA.Z);
-                    double asA = oA * pxA, atA = oA * pyA;
-                    if (Math.Sqrt(asA * asA + atA * atA) > 1e-9)
+                    Vector3d planeX = pl.XAxis, planeY = pl.YAxis;
+                    Point3d ogCentroid = Centroid(ogOrd), wallCentroid = Centroid(uniPts);
+                    Vector3d outward = new Vector3d(wallCentroid.X - ogCentroid.X, wallCentroid.Y - ogCentroid.Y, wallCentroid.Z - ogCentroid.Z);
+                    double outS = outward * planeX, outT = outward * planeY;
+                    if (Math.Sqrt(outS * outS + outT * outT) > 1e-9)
                     {
                         var edgeN = new List<double[]>();
                         for (int i = 0; i < uniPts.Count - 1; i++)
                         {
                             Vector3d e = uniPts[i + 1] - uniPts[i];
-                            double ts = e * pxA, tt = e * pyA;
+                            double ts = e * planeX, tt = e * planeY;
                             double ox = tt, oy = -ts;
-                            if (ox * asA + oy * atA < 0) { ox = -ox; oy = -oy; }
+                            if (ox * outS + oy * outT < 0) { ox = -ox; oy = -oy; }
                             double ol = Math.Sqrt(ox * ox + oy * oy);
-                            if (ol < 1e-12) { ox = asA; oy = atA; ol = Math.Sqrt(ox * ox + oy * oy); }
+                            if (ol < 1e-12) { ox = outS; oy = outT; ol = Math.Sqrt(ox * ox + oy * oy); }
                             edgeN.Add(new[] { ox / ol, oy / ol });
                         }
                         frontPts = new List<Point3d>();
@@ -218,7 +218,7 @@ namespace ClimbingWallGenerator
                                 if (zl < 1e-12) { nsx = edgeN[i][0]; nsy = edgeN[i][1]; }
                                 else { nsx /= zl; nsy /= zl; }
                             }
-                            Vector3d shift = pxA * nsx + pyA * nsy;
+                            Vector3d shift = planeX * nsx + planeY * nsy;
                             frontPts.Add(uniPts[i] - shift * thickness);
                         }
                     }
@@ -386,7 +386,7 @@ namespace ClimbingWallGenerator
             for (int wi = 0; wi < meshBranches.Count; wi++)
             {
                 List<Mesh> meshes = new List<Mesh>();
-                foreach (Mesh goo in meshBranches[wi].Value) { if (goo != null) meshes.Add(goo); }
+                foreach (Mesh mesh in meshBranches[wi].Value) { if (mesh != null) meshes.Add(mesh); }
 
                 Sink wall = new Sink();
 
@@ -399,8 +399,7 @@ namespace ClimbingWallGenerator
                     int si = 0;   // section index, running across every face of this mesh
                     bool facedOk = false;
 
-                    bool facedll = faces.Count > 0;
-                    if (facedll)
+                    if (faces.Count > 0)
                     {
                         List<TriInfo> tris = new List<TriInfo>();
                         for (int ti = 0; ti < mesh.Faces.Count; ti++)
@@ -422,14 +421,14 @@ namespace ClimbingWallGenerator
                         foreach (FaceFrame face in faces)
                         {
                             Point3d fc = face.C;
-                            Vector3d nh = face.N, faceNh = face.Nh, faceR = face.R;
+                            Vector3d faceN = face.N, faceNh = face.Nh, faceR = face.R;
 
                             double lo = 1e18, hi = -1e18;
                             Vector3d fcV = new Vector3d(fc);
                             foreach (TriInfo t in tris)
                             {
-                                if (Math.Abs(t.Tn * nh) < 0.5) continue;   // only wall pieces of THIS face's own plane
-                                if (Math.Abs((new Vector3d(t.Cen) - fcV) * nh) > 3.0) continue;   // not too far in front of or behind this face
+                                if (Math.Abs(t.Tn * faceN) < 0.5) continue;   // only wall pieces of THIS face's own plane
+                                if (Math.Abs((new Vector3d(t.Cen) - fcV) * faceN) > 3.0) continue;   // not too far in front of or behind this face
                                 int[] vArr = { t.A, t.B, t.C };
                                 foreach (int vi in vArr)
                                 {
@@ -458,12 +457,12 @@ namespace ClimbingWallGenerator
                                 {
                                     List<Point3d> pptsP = PiecePoints(piece);
                                     Point3d pce = Centroid(pptsP);
-                                    var needKey = Tuple.Create(Math.Round(pl.Origin.X, 1), Math.Round(pl.Origin.Y, 1), Math.Round(pce.X, 1), Math.Round(pce.Z, 1));
-                                    if (emittedPoses.Contains(needKey)) continue;
+                                    var poseKey = Tuple.Create(Math.Round(pl.Origin.X, 1), Math.Round(pl.Origin.Y, 1), Math.Round(pce.X, 1), Math.Round(pce.Z, 1));
+                                    if (emittedPoses.Contains(poseKey)) continue;
 
-                                    List<Point3d> ogPtsP = Pair(pptsP, ogCrvs, true, fc, nh, 3.0);
+                                    List<Point3d> ogPtsP = Pair(pptsP, ogCrvs, true, fc, faceN, 3.0);
                                     if (ogPtsP == null && baseSrf != null) continue;
-                                    emittedPoses.Add(needKey);
+                                    emittedPoses.Add(poseKey);
                                     if (Emit(piece, pl, ogPtsP, wi, mi, si, tt, thickness, infillThick, wall, localInfo)) sectionsFound++;
                                     si++;
                                 }
