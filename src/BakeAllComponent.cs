@@ -101,16 +101,15 @@ namespace ClimbingWallGenerator
             DA.GetData(5, ref bake);
 
             List<KeyValuePair<GH_Path, List<Brep>>> infillBranches = new List<KeyValuePair<GH_Path, List<Brep>>>();
-            int infillStageCount = 0;
+            int infillCount = 0;
             foreach (KeyValuePair<GH_Path, List<Brep>> branch in GhTree.Branches(infill, delegate(GH_Brep g) { return g.Value; }))
             {
                 infillBranches.Add(new KeyValuePair<GH_Path, List<Brep>>(branch.Key, NonNull(branch.Value)));
             }
-            foreach (KeyValuePair<GH_Path, List<Brep>> branch in infillBranches) infillStageCount += branch.Value.Count;
+            foreach (KeyValuePair<GH_Path, List<Brep>> branch in infillBranches) infillCount += branch.Value.Count;
 
             List<Brep> holedPieces = NonNull(GhTree.Flatten(holed, delegate(GH_Brep g) { return g.Value; }));
-            int holedPieceCount = holedPieces.Count;
-            int wallItems = holedPieceCount;
+            int wallItems = holedPieces.Count;
             if (wallItems == 0)
             {
                 foreach (Mesh mesh in GhTree.Flatten(wall, delegate(GH_Mesh g) { return g.Value; }))
@@ -130,7 +129,7 @@ namespace ClimbingWallGenerator
             }
 
             string info = "Idle. Press BAKE ALL to bake. Ready: " + wallItems + " wall item(s), "
-                          + holdCount + " hold(s), " + infillStageCount + " infill solid(s).";
+                          + holdCount + " hold(s), " + infillCount + " infill solid(s).";
 
             if (bake)
             {
@@ -162,13 +161,9 @@ namespace ClimbingWallGenerator
                 {
                     colourByHoldPath[branch.Key.ToString()] = branch.Value;
                 }
-                List<Color> flatColours = new List<Color>();
-                foreach (Color colour in GhTree.Flatten(holdColours, delegate(GH_Colour g) { return g.Value; }))
-                {
-                    flatColours.Add(colour);
-                }
+                List<Color> flatColours = GhTree.Flatten(holdColours, delegate(GH_Colour g) { return g.Value; });
 
-                if (wallCount == 0 && holdCount == 0 && infillStageCount == 0)
+                if (wallCount == 0 && holdCount == 0 && infillCount == 0)
                 {
                     info = "Nothing to bake yet: no wall, hold or infill data. Previous bake left in place.";
                 }
@@ -203,7 +198,7 @@ namespace ClimbingWallGenerator
                         {
                             ObjectAttributes attributes = new ObjectAttributes();
                             attributes.LayerIndex = wallLayer;
-                            attributes.Name = "CWBAKE_Wall_" + index;
+                            attributes.Name = Prefix + "Wall_" + index;
                             if (document.Objects.AddBrep(wallBreps[index], attributes) != Guid.Empty) baked++;
                         }
                     }
@@ -213,7 +208,7 @@ namespace ClimbingWallGenerator
                         {
                             ObjectAttributes attributes = new ObjectAttributes();
                             attributes.LayerIndex = wallLayer;
-                            attributes.Name = "CWBAKE_Wall_" + index;
+                            attributes.Name = Prefix + "Wall_" + index;
                             if (document.Objects.AddMesh(wallMeshes[index], attributes) != Guid.Empty) baked++;
                         }
                     }
@@ -242,7 +237,7 @@ namespace ClimbingWallGenerator
 
                             ObjectAttributes attributes = new ObjectAttributes();
                             attributes.LayerIndex = holdLayer;
-                            attributes.Name = "CWBAKE_R" + route + "_H" + index;
+                            attributes.Name = Prefix + "R" + route + "_H" + index;
                             attributes.ColorSource = ObjectColorSource.ColorFromObject;
                             attributes.ObjectColor = colour;
                             if (document.Objects.AddMesh(copy, attributes) != Guid.Empty) bakedHolds++;
@@ -253,13 +248,13 @@ namespace ClimbingWallGenerator
                     foreach (KeyValuePair<GH_Path, List<Brep>> branch in infillBranches)
                     {
                         int wallId = RouteOf(branch.Key);
-                        List<Brep> stages = branch.Value;
-                        for (int index = 0; index < stages.Count; index++)
+                        List<Brep> solids = branch.Value;
+                        for (int index = 0; index < solids.Count; index++)
                         {
                             ObjectAttributes attributes = new ObjectAttributes();
                             attributes.LayerIndex = infillLayer;
-                            attributes.Name = "CWBAKE_Infill_W" + wallId + "_S" + index.ToString("00");
-                            if (document.Objects.AddBrep(stages[index], attributes) != Guid.Empty) bakedInfill++;
+                            attributes.Name = Prefix + "Infill_W" + wallId + "_S" + index.ToString("00");
+                            if (document.Objects.AddBrep(solids[index], attributes) != Guid.Empty) bakedInfill++;
                         }
                     }
 
