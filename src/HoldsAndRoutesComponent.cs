@@ -103,21 +103,21 @@ namespace ClimbingWallGenerator
             public override BoundingBox GetBoundingBox(Transform xform)
             {
                 if (Value == null) return BoundingBox.Empty;
-                InstanceReferenceGeometry xin = (InstanceReferenceGeometry)Value.Duplicate();
-                xin.Transform(xform);
-                return xin.GetBoundingBox(true);
+                InstanceReferenceGeometry copy = (InstanceReferenceGeometry)Value.Duplicate();
+                copy.Transform(xform);
+                return copy.GetBoundingBox(true);
             }
             public override IGH_GeometricGoo Transform(Transform xform)
             {
-                InstanceReferenceGeometry xin = Value == null ? null : (InstanceReferenceGeometry)Value.Duplicate();
-                if (xin != null) xin.Transform(xform);
-                return new InstanceRefGoo(xin);
+                InstanceReferenceGeometry copy = Value == null ? null : (InstanceReferenceGeometry)Value.Duplicate();
+                if (copy != null) copy.Transform(xform);
+                return new InstanceRefGoo(copy);
             }
             public override IGH_GeometricGoo Morph(SpaceMorph xmorph)
             {
-                InstanceReferenceGeometry xin = Value == null ? null : (InstanceReferenceGeometry)Value.Duplicate();
-                if (xin != null) xmorph.Morph(xin);
-                return new InstanceRefGoo(xin);
+                InstanceReferenceGeometry copy = Value == null ? null : (InstanceReferenceGeometry)Value.Duplicate();
+                if (copy != null) xmorph.Morph(copy);
+                return new InstanceRefGoo(copy);
             }
         }
 
@@ -322,9 +322,6 @@ namespace ClimbingWallGenerator
 
                 int target = Math.Min(numRoutes * holdsPerRoute, bolts.Count);
 
-                var paletteOrder = new List<int>();
-                for (int i = 0; i < Palette.Length; i++) paletteOrder.Add(i);
-
                 var routeLists = new List<List<int>>();
                 for (int r = 0; r < numRoutes; r++) routeLists.Add(new List<int>());
 
@@ -355,7 +352,7 @@ namespace ClimbingWallGenerator
                 for (int r = 0; r < numRoutes; r++)
                 {
                     GH_Path branch = new GH_Path(r);
-                    int paletteIdx = paletteOrder[r % paletteOrder.Count];
+                    int paletteIdx = r % Palette.Length;
                     Color routeCol = Palette[paletteIdx];
                     string routeName = PaletteNames[paletteIdx];
                     routeColours.Add(new GH_Colour(routeCol));
@@ -532,9 +529,9 @@ namespace ClimbingWallGenerator
         private Mesh PreviewMesh(Guid guid, Transform xf)
         {
             var combined = new Mesh();
-            foreach (Mesh uw in IdefMeshes(guid))
+            foreach (Mesh part in IdefMeshes(guid))
             {
-                Mesh m = (Mesh)uw.Duplicate();
+                Mesh m = (Mesh)part.Duplicate();
                 m.Transform(xf);
                 combined.Append(m);
             }
@@ -568,12 +565,12 @@ namespace ClimbingWallGenerator
             catch { }
             try
             {
-                int gi = doc.InstanceDefinitions.Add(name, "Climbing hold (auto block)",
-                                                    Point3d.Origin, new GeometryBase[] { geo });
-                if (gi >= 0)
+                int index = doc.InstanceDefinitions.Add(name, "Climbing hold (auto block)",
+                                                       Point3d.Origin, new GeometryBase[] { geo });
+                if (index >= 0)
                 {
                     created = true;
-                    return doc.InstanceDefinitions[gi].Id;
+                    return doc.InstanceDefinitions[index].Id;
                 }
             }
             catch { }
