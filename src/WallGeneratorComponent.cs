@@ -1047,9 +1047,9 @@ namespace ClimbingWallGenerator
                 foreach (int v0 in scaffold)
                 {
                     var innerPt = new Point3d(
-                        displaced[v0].X - vNormals[v0].X * c.FlipSign * thickT,
-                        displaced[v0].Y - vNormals[v0].Y * c.FlipSign * thickT,
-                        displaced[v0].Z - vNormals[v0].Z * c.FlipSign * thickT);
+                        displaced[v0].X - bU[v0].X * c.FlipSign * thickT * bMult[v0],
+                        displaced[v0].Y - bU[v0].Y * c.FlipSign * thickT * bMult[v0],
+                        displaced[v0].Z - bU[v0].Z * c.FlipSign * thickT * bMult[v0]);
                     res.ScaffoldLines.Add(new LineCurve(origPts[v0], innerPt));
                 }
                 foreach (KeyValuePair<long, int> kvE in edgeCount)

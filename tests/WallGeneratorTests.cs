@@ -114,6 +114,13 @@ namespace ClimbingWallGenerator.Tests
             Assert.Contains(bolts, p => p.X > 11.0);
             string info = Host.Out<string>(wall, "Info").Single();
             Assert.StartsWith("Polysurface wall: 2 brep face(s)", info);
+
+            // Each strut from the surface ends on the thick wall's inner skin, along the fold too.
+            Mesh thick = Host.Out<Mesh>(wall, "ThickWall").Single();
+            List<Curve> scaffold = Host.Out<Curve>(wall, "ScaffoldLines");
+            Assert.All(scaffold, l => Assert.True(
+                scaffold.Any(s => s.PointAtStart.DistanceTo(l.PointAtEnd) < 1e-9)
+                || Enumerable.Range(0, thick.Vertices.Count).Any(i => new Point3d(thick.Vertices[i]).DistanceTo(l.PointAtEnd) < 1e-4)));
             Assert.EndsWith("\n" + TrialBuild.Notice, info);
         }
 
