@@ -487,8 +487,9 @@ namespace ClimbingWallGenerator
             catch { }
         }
 
-        // Mesh copies of a library definition's children (breps meshed
-        // coarsely), cached per solve on first use.
+        // Mesh copies of a library definition's children (breps,
+        // surfaces and extrusions meshed coarsely), cached per solve on
+        // first use.
         private List<Mesh> IdefMeshes(Guid guid)
         {
             List<Mesh> cached;
@@ -508,6 +509,7 @@ namespace ClimbingWallGenerator
                             Mesh m = g as Mesh;
                             if (m != null) { meshes.Add((Mesh)m.Duplicate()); continue; }
                             Brep b = g as Brep;
+                            if (b == null && g is Surface) b = ((Surface)g).ToBrep();
                             if (b == null) continue;
                             try
                             {

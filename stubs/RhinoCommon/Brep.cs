@@ -44,6 +44,8 @@ namespace Rhino.Geometry
             return s;
         }
 
+        public virtual Brep ToBrep() { return Brep.CreateFromCornerPoints(_corners[0], _corners[1], _corners[2], _corners[3], 0.0); }
+
         internal override IEnumerable<Point3d> Points() { return _corners; }
 
         internal override bool Map(Func<Point3d, Point3d> move)
@@ -53,8 +55,26 @@ namespace Rhino.Geometry
         }
     }
 
+    // A closed planar polyline pushed along its normal, held as the brep that makes.
     public class Extrusion : Surface
     {
+        private Brep _brep;
+
+        public static Extrusion Create(Curve planarCurve, double height, bool cap)
+        {
+            var face = new BrepFace(planarCurve.Pts.GetRange(0, planarCurve.Pts.Count - 1), false);
+            Vector3d n = face.Normal();
+            n.Unitize();
+            return new Extrusion { _brep = Brep.Slab(face.Loop, face.Loop.ConvertAll(p => p + n * height), false, cap, cap) };
+        }
+
+        public override Brep ToBrep() { return (Brep)_brep.Duplicate(); }
+
+        public override GeometryBase Duplicate() { return new Extrusion { _brep = ToBrep() }; }
+
+        internal override IEnumerable<Point3d> Points() { return _brep.Points(); }
+
+        internal override bool Map(Func<Point3d, Point3d> move) { return _brep.Map(move); }
     }
 
     public class BrepFace
@@ -269,7 +289,7 @@ namespace Rhino.Geometry
         }
 
         // Bottom face (turned outward), top face and a four-corner side per loop edge.
-        private static Brep Slab(List<Point3d> low, List<Point3d> high, bool cornerCaps, bool capLow, bool capHigh)
+        internal static Brep Slab(List<Point3d> low, List<Point3d> high, bool cornerCaps, bool capLow, bool capHigh)
         {
             var b = new Brep();
             for (int i = 0; i < low.Count; i++)
