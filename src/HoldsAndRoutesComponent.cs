@@ -173,6 +173,7 @@ namespace ClimbingWallGenerator
             var libFootprint = new List<double>();
             int droppedLibraryItems = 0;
             int holdsBaked = 0;
+            int holdsUnbaked = 0;
             foreach (GeometryBase gb in library)
             {
                 InstanceReferenceGeometry iref = gb as InstanceReferenceGeometry;
@@ -196,7 +197,7 @@ namespace ClimbingWallGenerator
                         "{0:00}_{1}f", libIdef.Count, faces > 0 ? faces : 0);
                     bool wasCreated;
                     Guid? idef = EnsureIdef(geom, tag, out wasCreated);
-                    if (idef == null) { droppedLibraryItems++; continue; }
+                    if (idef == null) { holdsUnbaked++; continue; }
                     if (wasCreated) holdsBaked++;
                     double footprint = 0.0;
                     try
@@ -260,6 +261,10 @@ namespace ClimbingWallGenerator
                 messages.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                     "Skipped {0} library item(s) that are not block instances, meshes, breps, surfaces or extrusions.",
                     droppedLibraryItems));
+            if (holdsUnbaked > 0)
+                messages.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                    "Skipped {0} plain library hold(s): no block definition could be made for them in the Rhino doc.",
+                    holdsUnbaked));
             if (holdsBaked > 0)
                 messages.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                     "Created {0} block definition(s) in the Rhino doc from plain library geometry.", holdsBaked));
