@@ -722,15 +722,18 @@ namespace ClimbingWallGenerator
             var thickM = new Mesh();
             foreach (Point3d pt in displaced) thickM.Vertices.Add(pt);
             int innerBase = bNum;
+            // Kept for the scaffold struts, which end on this inner skin.
+            var innerPts = new List<Point3d>(bNum);
             for (int vi = 0; vi < bNum; vi++)
             {
                 Point3d pt = displaced[vi];
                 Vector3d nd = bU[vi];
                 double push2 = thickT * bMult[vi];
-                thickM.Vertices.Add(new Point3d(
+                innerPts.Add(new Point3d(
                     pt.X - nd.X * c.FlipSign * push2,
                     pt.Y - nd.Y * c.FlipSign * push2,
                     pt.Z - nd.Z * c.FlipSign * push2));
+                thickM.Vertices.Add(innerPts[vi]);
             }
             foreach (int[] cyc in bface)
             {
@@ -1046,11 +1049,7 @@ namespace ClimbingWallGenerator
             {
                 foreach (int v0 in scaffold)
                 {
-                    var innerPt = new Point3d(
-                        displaced[v0].X - bU[v0].X * c.FlipSign * thickT * bMult[v0],
-                        displaced[v0].Y - bU[v0].Y * c.FlipSign * thickT * bMult[v0],
-                        displaced[v0].Z - bU[v0].Z * c.FlipSign * thickT * bMult[v0]);
-                    res.ScaffoldLines.Add(new LineCurve(origPts[v0], innerPt));
+                    res.ScaffoldLines.Add(new LineCurve(origPts[v0], innerPts[v0]));
                 }
                 foreach (KeyValuePair<long, int> kvE in edgeCount)
                 {
